@@ -14,7 +14,7 @@ using System.Xml;
 namespace Sitecore.PrintStudio.DashBoardServer
 {
 	using Sitecore.PrintStudio.Logger;
-	using Sitecore.PrintStudio.Logger.FileLogger;
+	using static Sitecore.PrintStudio.Logger.FileLogger;
 	using Sitecore.PrintStudio.Logger.Diagnostics;
 
 	internal class Converter

@@ -10,7 +10,8 @@ namespace Sitecore.PrintStudio.Logger
         Error,
         Fatal,
         Info,
-        Warn
+        Warn,
+        None
     }
 
     /// <summary>
