@@ -57,9 +57,9 @@ namespace Sitecore.PrintStudio.Logger
                 filePath = value;
                 if (!string.IsNullOrEmpty(value))
                 {
-                    if (!filePath.EndsWith("\\"))
+                    if (!filePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {
-                        filePath += "\\";
+                        filePath += Path.DirectorySeparatorChar;
                     }
                     filePath += LogFileName;
                 }
