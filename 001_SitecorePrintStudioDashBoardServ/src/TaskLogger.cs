@@ -437,11 +437,11 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		{
 			try
 			{
-				//Make sure the path ends with a backslash
+				//Make sure the path ends with a folder separator
 				string filename="Statistics.Xml";
-				if(LogFolder.LastIndexOf("\\") != LogFolder.Length-1)
+				if(LogFolder.LastIndexOf(Path.DirectorySeparatorChar) != LogFolder.Length-1)
 				{
-					filename=LogFolder + "\\" + filename;
+					filename=LogFolder + Path.DirectorySeparatorChar + filename;
 				}
 				else
 				{
