@@ -176,7 +176,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 
 				foreach (XmlNode jobnode in nodes)
 				{
-					XmlNode resultnode=jobnode.SelectSingleNode("//Result/DBPublishResult/PluginInfo/OutputFile");
+					XmlNode resultnode=jobnode.SelectSingleNode(".//Result/DBPublishResult/PluginInfo/OutputFile");
 					if(resultnode!=null)
 					{
 						foreach(XmlNode subnode in resultnode.ChildNodes)
@@ -554,7 +554,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		{
 			try
 			{
-				string servicename=jobNode.SelectSingleNode("//ServiceInfo/Name").InnerText;
+				string servicename=jobNode.SelectSingleNode(".//ServiceInfo/Name").InnerText;
 				XmlNode stats = xmlDoc.SelectSingleNode("//Statistics");
 				if (stats == null)
 					return;
@@ -682,7 +682,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			{
 				bool res = false;
 
-				XmlNode resultNode=jobNode.SelectSingleNode("//Result/DBPublishResult/Message");
+				XmlNode resultNode=jobNode.SelectSingleNode(".//Result/DBPublishResult/Message");
 				if (resultNode != null)
 				{
 					// Only the text "success" counts as a success, ignoring case. A missing
@@ -690,8 +690,8 @@ namespace Sitecore.PrintStudio.DashBoardServer
 					res=(string.Compare(resultNode.InnerText, "success", true) == 0);
 				}
 
-				XmlNode pluginStartNode=jobNode.SelectSingleNode("//Result/DBPublishResult/PluginInfo/PluginStart");
-				XmlNode pluginEndNode=jobNode.SelectSingleNode("//Result/DBPublishResult/PluginInfo/PluginEnd");
+				XmlNode pluginStartNode=jobNode.SelectSingleNode(".//Result/DBPublishResult/PluginInfo/PluginStart");
+				XmlNode pluginEndNode=jobNode.SelectSingleNode(".//Result/DBPublishResult/PluginInfo/PluginEnd");
 
 				// A job without both PluginStart and PluginEnd adds a zero duration. It still
 				// counts in JobCount and in the success or failure counters.
@@ -895,7 +895,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 
 				bool res = false;
 
-				XmlNode resultNode=jobNode.SelectSingleNode("//Result/DBPublishResult/Message");
+				XmlNode resultNode=jobNode.SelectSingleNode(".//Result/DBPublishResult/Message");
 				if (resultNode != null)
 				{
 					res=(string.Compare(resultNode.InnerText, "success", true) == 0);
