@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Xml;
 using Sitecore.PrintStudio.DashBoardServer;
 using Sitecore.PrintStudio.Logger.Diagnostics;
@@ -56,6 +57,21 @@ namespace DashBoardServer.Tests
             Assert.Equal($"<Job><JobID>42</JobID><Result>{Env.Success}</Result></Job>", Assert.Single(Env.Messages("Results")).OuterXml);
             Assert.Equal("other", Assert.Single(Env.Messages("SendJobs")).Text("//JobID"));
             Assert.Equal("Message with JobID 42 not found in MessageQueue SendJobs", service.HandleResult("42", Env.Success));
+        }
+
+        [Fact]
+        public void AJobOrResultThatCannotBePassedOnStaysInItsQueue()
+        {
+            Directory.Delete("private$/SendJobs");
+            Directory.Delete("private$/Results");
+            Env.Put("InDesignServer", 3, Env.Job("PublishPdf", 3));
+
+            Assert.Equal(string.Empty, service.ReceiveJob("InDesignServer"));
+            Assert.Equal("PublishPdf", Assert.Single(Env.Messages("InDesignServer")).Text("//Param[@Type='Method']/@Value"));
+
+            Env.Put("SendJobs", 3, "<Job><JobID>42</JobID><Result /></Job>");
+            Assert.NotEqual("Success", service.HandleResult("42", Env.Success));
+            Assert.Equal("42", Assert.Single(Env.Messages("SendJobs")).Text("//JobID"));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -37,6 +38,31 @@ namespace DashBoardServer.Tests
             XmlDocument[] waiting = Env.Messages("Schedule");
             Assert.Contains(future, waiting.Select(group => group.OuterXml));
             Assert.True(DateTime.Parse(waiting.Single(group => group.Text("//Groupname") == "Hourly").Text("//Start")) > DateTime.UtcNow);
+        }
+
+        [Fact]
+        public void SchedulerReadsStartTimesAsUniversalTimeInAnyZoneAndCulture()
+        {
+            string interval = "<Interval Year=\"{0}\" Month=\"0\" Day=\"0\" Hour=\"0\" Minute=\"0\" />";
+            Env.Put("Schedule", 0, Env.Group("Zulu", $"<Schedule><Start>{DateTime.UtcNow.AddHours(-1):s}Z</Start>{string.Format(interval, 0)}</Schedule>", Env.Job("PublishPdf", 3)));
+            Env.Put("Schedule", 0, Env.Group("Yearly", $"<Schedule><Start>2020-03-05T10:00:00</Start>{string.Format(interval, 1)}</Schedule>", Env.Job("PublishPdf", 3)));
+            Scheduled scheduled = new Scheduled();
+            Environment.SetEnvironmentVariable("TZ", "Asia/Karachi");
+            TimeZoneInfo.ClearCachedData();
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                Env.RunUntil(scheduled.Distribute, scheduled.StopRunning, () => Env.Messages("Scheduled").Length == 2);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
+
+            DateTime next = new Converter().ConvertToUniversalTime(Assert.Single(Env.Messages("Schedule")).Text("//Start"));
+            Assert.Equal("03-05 10:00", next.ToString("MM-dd HH:mm"));
         }
 
         [Fact]

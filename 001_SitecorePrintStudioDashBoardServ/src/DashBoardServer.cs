@@ -9,6 +9,7 @@ using System.Configuration;
 using System.Messaging;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.Xml;
 namespace Sitecore.PrintStudio.DashBoardServer
@@ -22,11 +23,11 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		internal DateTime ConvertToUniversalTime(string dateTimeString)
 		{
 			DateTime untouched;
-			if (DateTime.TryParse(dateTimeString, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.None, out untouched))
+			if (DateTime.TryParse(dateTimeString, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out untouched))
 			{
 				return untouched;
 			}
-			if (DateTime.TryParse(dateTimeString, out untouched))
+			if (DateTime.TryParse(dateTimeString, DateTimeFormatInfo.CurrentInfo, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out untouched))
 			{
 				return untouched;
 			}
@@ -184,7 +185,16 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				}
 				message.Body = xmlDocument.OuterXml;
 				Logger.WriteCatchToFile($"ReceiveJob {guid} service type {serviceType} sent to queue {"SendJobs"}");
-				this.SendMessage("SendJobs", message);
+				try
+				{
+					this.SendMessage("SendJobs", message);
+				}
+				catch
+				{
+					// Not passed on: the job goes back to its own queue instead of being lost.
+					this.SendMessage(serviceType, message);
+					throw;
+				}
 				JobCounters.SetExecutionTime(startTime);
 				JobCounters.JobsExecuted.Increment();
 				result = xmlDocument.OuterXml;
@@ -220,7 +230,16 @@ namespace Sitecore.PrintStudio.DashBoardServer
 					xmlNode.InnerXml = xmlResultString;
 				}
 				message.Body = xmlDocument.OuterXml;
-				this.SendMessage("Results", message);
+				try
+				{
+					this.SendMessage("Results", message);
+				}
+				catch
+				{
+					// Not passed on: the job goes back to SendJobs instead of being lost.
+					this.SendMessage("SendJobs", message);
+					throw;
+				}
 				result = "Success";
 			}
 			catch (Exception ex)
@@ -261,6 +280,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			catch (Exception ex)
 			{
 				Logger.WriteCatchToFile("SendMessage: ", ex, LoggingMessageType.None);
+				throw;
 			}
 		}
 		private Message PeekMessage(string queuename)
@@ -344,6 +364,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			catch (Exception ex)
 			{
 				Logger.WriteCatchToFile(ex.Message);
+				this.dashBoardServiceHost?.Abort();
 			}
 		}
 		public void Stop()
@@ -464,6 +485,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				});
 				messageQueue.MessageReadPropertyFilter.SetAll();
 				result = messageQueue.GetAllMessages();
+				messageQueue.Close();
 			}
 			catch (Exception ex)
 			{
@@ -755,7 +777,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				xmlNode.InnerText = xmlNode.InnerText + "_" + DateTime.UtcNow.ToString("s", DateTimeFormatInfo.InvariantInfo);
 				XmlNodeList xmlNodeList = xmlDocument.SelectNodes("//Jobs/Job");
 				int num = 0;
-				foreach (XmlNode item in xmlNodeList)
+				foreach (XmlNode item in xmlNodeList.Cast<XmlNode>().ToList())
 				{
 					this.ScheduleJob(item, xmlNode.InnerText);
 					XmlNode parentNode = item.ParentNode;
@@ -797,7 +819,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 						DateTime nextRun;
 						if (this.CalculateNextRuntime(startDate, xmlNode2, out nextRun))
 						{
-							xmlNode.InnerXml = nextRun.ToString();
+							xmlNode.InnerXml = nextRun.ToString("s", DateTimeFormatInfo.InvariantInfo);
 							bool pastEnd = false;
 							XmlNode xmlNode3 = xmlDocument.SelectSingleNode("//Schedule/End");
 							if (xmlNode3 != null)

@@ -167,6 +167,13 @@ namespace System.Messaging
             }
         }
 
+        /// <summary>
+        /// A queue holds no handle between calls, so there is nothing to release.
+        /// </summary>
+        public void Close()
+        {
+        }
+
         private static string ToFolder(string path)
         {
             return path.Replace('\\', Path.DirectorySeparatorChar);
