@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Sitecore.PrintStudio.DashBoardServer;
 using Sitecore.PrintStudio.Logger;
 using Xunit;
@@ -29,6 +31,39 @@ namespace DashBoardServer.Tests
 
             Assert.Matches(@"^\S+ \S+ ERROR third\r?\n$", Env.Log());
             Assert.Equal(entries, File.ReadAllText(Assert.Single(Directory.GetFiles("Logs", "Tests_*.txt"))));
+        }
+
+        [Fact]
+        public void WritesFromSeveralThreadsAtOnceAreAllKept()
+        {
+            Env.Reset();
+            Thread[] threads = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    FileLogger.Logger.Info("entry");
+                }
+            })).ToArray();
+
+            Array.ForEach(threads, thread => thread.Start());
+            Array.ForEach(threads, thread => thread.Join());
+
+            Assert.Equal(400, File.ReadAllLines("Logs/Tests.txt").Length);
+        }
+
+        [Fact]
+        public void AFailedWriteIsNotThrownWhereNoEventSourceCanBeMade()
+        {
+            // Mono's event log store, put where it can't be written.
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:/dev/null/eventlog");
+            try
+            {
+                new FileLogger("Logs/missing", 1000).Info("lost");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+            }
         }
 
         [Fact]

@@ -12,6 +12,7 @@ namespace Sitecore.PrintStudio.Logger
     /// </summary>
     public class FileLogger
     {
+        private static readonly object WriteLock = new object();
         private static FileLogger fileLogger;
         private string filePath;
 
@@ -119,7 +120,10 @@ namespace Sitecore.PrintStudio.Logger
         /// </summary>
         public void InitFilePath(string providerName)
         {
-            filePath = filePath+"_" +providerName;
+            if (!string.IsNullOrEmpty(filePath))
+            {
+                filePath = filePath+"_" +providerName;
+            }
             ProviderName = providerName;
         }
 
@@ -145,31 +149,35 @@ namespace Sitecore.PrintStudio.Logger
             {
                 try
                 {
-                    FileInfo file = new FileInfo(filePath + Extention);
-                    // At or over the limit, the current file is renamed so the write below starts
-                    // a new file. A limit of zero or less rolls over any existing file on every
-                    // write.
-                    if (file.Exists && file.Length >=MaxSizeInBytes)
+                    // One writer at a time in this process, whichever logger writes.
+                    lock (WriteLock)
                     {
-                        // The replacements keep date separators out of the file name, giving a
-                        // suffix of digits only.
-                        string timestamp = DateTime.Now.ToString("yyyyMMddhhmmss", CultureInfo.InstalledUICulture.DateTimeFormat).Replace(":", "_").Replace("/", "_").Replace("\\", string.Empty);
-                        string newFile = filePath +"_"+ timestamp + Extention;
-                        File.Move(filePath + Extention, newFile);
-                    }
-
-                    if (!File.Exists(filePath + Extention))
-                    {
-                        using (StreamWriter streamWriter = File.CreateText(filePath + Extention))
+                        FileInfo file = new FileInfo(filePath + Extention);
+                        // At or over the limit, the current file is renamed so the write below starts
+                        // a new file. A limit of zero or less rolls over any existing file on every
+                        // write.
+                        if (file.Exists && file.Length >=MaxSizeInBytes)
                         {
-                            LogEntry(message, exc, messageType, streamWriter);
+                            // The replacements keep date separators out of the file name, giving a
+                            // suffix of digits only.
+                            string timestamp = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InstalledUICulture.DateTimeFormat).Replace(":", "_").Replace("/", "_").Replace("\\", string.Empty);
+                            string newFile = filePath +"_"+ timestamp + Extention;
+                            File.Move(filePath + Extention, newFile);
                         }
-                    }
-                    else
-                    {
-                        using (StreamWriter streamWriter = File.AppendText(filePath + Extention))
+
+                        if (!File.Exists(filePath + Extention))
                         {
-                            LogEntry(message, exc, messageType, streamWriter);
+                            using (StreamWriter streamWriter = File.CreateText(filePath + Extention))
+                            {
+                                LogEntry(message, exc, messageType, streamWriter);
+                            }
+                        }
+                        else
+                        {
+                            using (StreamWriter streamWriter = File.AppendText(filePath + Extention))
+                            {
+                                LogEntry(message, exc, messageType, streamWriter);
+                            }
                         }
                     }
                 }
@@ -182,9 +190,19 @@ namespace Sitecore.PrintStudio.Logger
                         Log = "Application",
                         Source = "WriteCatchToFile"
                     };
-                    eventLog.WriteEntry(ex.StackTrace);
-                    eventLog.WriteEntry(ex.Message);
-                    eventLog.Close();
+                    try
+                    {
+                        eventLog.WriteEntry(ex.StackTrace);
+                        eventLog.WriteEntry(ex.Message);
+                    }
+                    catch (Exception)
+                    {
+                        // Where the event source can't be created either, the entry is lost.
+                    }
+                    finally
+                    {
+                        eventLog.Close();
+                    }
                 }
             }
         }
