@@ -22,14 +22,14 @@ namespace Sitecore.PrintStudio.DashBoardServer
 	{
 		internal DateTime ConvertToUniversalTime(string dateTimeString)
 		{
-			DateTime untouched;
-			if (DateTime.TryParse(dateTimeString, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out untouched))
+			DateTime universalTime;
+			if (DateTime.TryParse(dateTimeString, CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out universalTime))
 			{
-				return untouched;
+				return universalTime;
 			}
-			if (DateTime.TryParse(dateTimeString, DateTimeFormatInfo.CurrentInfo, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out untouched))
+			if (DateTime.TryParse(dateTimeString, DateTimeFormatInfo.CurrentInfo, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out universalTime))
 			{
-				return untouched;
+				return universalTime;
 			}
 			return DateTime.UtcNow;
 		}
@@ -120,15 +120,14 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		public string Send(string xmlString)
 		{
 			string result = string.Empty;
-			string path = this.queuespath + "Schedule";
+			string path = this.queuespath + QueueNames.Schedule;
 			try
 			{
-				this.msmqFunctions.CreateQueue("Schedule", false);
+				this.msmqFunctions.CreateQueue(QueueNames.Schedule, false);
 				MessageQueue messageQueue = new MessageQueue(path);
 				Message message = new Message(xmlString);
 				message.Priority = MessagePriority.Lowest;
-				Message message2 = message;
-				messageQueue.Send(message2);
+				messageQueue.Send(message);
 				result = "Success";
 			}
 			catch (Exception ex)
@@ -172,22 +171,22 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				XmlDocument xmlDocument = new XmlDocument();
 				xmlDocument.LoadXml((string)message.Body);
 				Guid guid = Guid.NewGuid();
-				XmlNode xmlNode = xmlDocument.SelectSingleNode("//Job");
-				if (xmlNode != null)
+				XmlNode jobNode = xmlDocument.SelectSingleNode("//Job");
+				if (jobNode != null)
 				{
-					XmlNode xmlNode2 = xmlNode.SelectSingleNode("JobID");
-					if (xmlNode2 == null)
+					XmlNode jobIdNode = jobNode.SelectSingleNode("JobID");
+					if (jobIdNode == null)
 					{
 						XmlElement element = xmlDocument.CreateElement("JobID");
-						xmlNode2 = xmlNode.AppendChild(element);
+						jobIdNode = jobNode.AppendChild(element);
 					}
-					xmlNode2.InnerText = guid.ToString();
+					jobIdNode.InnerText = guid.ToString();
 				}
 				message.Body = xmlDocument.OuterXml;
-				Logger.WriteCatchToFile($"ReceiveJob {guid} service type {serviceType} sent to queue {"SendJobs"}");
+				Logger.WriteCatchToFile($"ReceiveJob {guid} service type {serviceType} sent to queue {QueueNames.SendJobs}");
 				try
 				{
-					this.SendMessage("SendJobs", message);
+					this.SendMessage(QueueNames.SendJobs, message);
 				}
 				catch
 				{
@@ -211,33 +210,31 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			string result;
 			try
 			{
-				Message message = this.PeekMessageByJobID("SendJobs", jobID);
+				Message message = this.PeekMessageByJobID(QueueNames.SendJobs, jobID);
 				if (message == null)
 				{
-					string result2 = $"Message with JobID {jobID} not found in MessageQueue {"SendJobs"}";
-					return result2;
+					return $"Message with JobID {jobID} not found in MessageQueue {QueueNames.SendJobs}";
 				}
-				if (this.RecieveMessageByID("SendJobs", message.Id) == null)
+				if (this.RecieveMessageByID(QueueNames.SendJobs, message.Id) == null)
 				{
-					result = "The message dissapeared probably by another service";
-					return result;
+					return "The message dissapeared probably by another service";
 				}
 				XmlDocument xmlDocument = new XmlDocument();
 				xmlDocument.LoadXml((string)message.Body);
-				XmlNode xmlNode = xmlDocument.SelectSingleNode("//Result");
-				if (xmlNode != null)
+				XmlNode resultNode = xmlDocument.SelectSingleNode("//Result");
+				if (resultNode != null)
 				{
-					xmlNode.InnerXml = xmlResultString;
+					resultNode.InnerXml = xmlResultString;
 				}
 				message.Body = xmlDocument.OuterXml;
 				try
 				{
-					this.SendMessage("Results", message);
+					this.SendMessage(QueueNames.Results, message);
 				}
 				catch
 				{
 					// Not passed on: the job goes back to SendJobs instead of being lost.
-					this.SendMessage("SendJobs", message);
+					this.SendMessage(QueueNames.SendJobs, message);
 					throw;
 				}
 				result = "Success";
@@ -297,10 +294,8 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				});
 				messageQueue.MessageReadPropertyFilter.SetAll();
 				Message[] allMessages = messageQueue.GetAllMessages();
-				Message[] array = allMessages;
-				for (int i = 0; i < array.Length; i++)
+				foreach (Message message in allMessages)
 				{
-					Message message = array[i];
 					result = message;
 					break;
 				}
@@ -325,16 +320,15 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				});
 				messageQueue.MessageReadPropertyFilter.SetAll();
 				Message[] allMessages = messageQueue.GetAllMessages();
-				Message[] array = allMessages;
-				foreach (Message message in array)
+				foreach (Message message in allMessages)
 				{
 					XmlDocument xmlDocument = new XmlDocument();
 					xmlDocument.LoadXml((string)message.Body);
-					XmlNode xmlNode = xmlDocument.SelectSingleNode("//Job");
-					if (xmlNode != null)
+					XmlNode jobNode = xmlDocument.SelectSingleNode("//Job");
+					if (jobNode != null)
 					{
-						XmlNode xmlNode2 = xmlNode.SelectSingleNode("JobID");
-						if (xmlNode2 != null && jobID != xmlNode2.InnerText)
+						XmlNode jobIdNode = jobNode.SelectSingleNode("JobID");
+						if (jobIdNode != null && jobID != jobIdNode.InnerText)
 						{
 							continue;
 						}
@@ -407,10 +401,9 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			try
 			{
 				MessageQueue messageQueue = new MessageQueue(path);
-				Message message2 = new Message(message);
-				message2.Priority = (MessagePriority)priority;
-				Message message3 = message2;
-				messageQueue.Send(message3);
+				Message queueMessage = new Message(message);
+				queueMessage.Priority = (MessagePriority)priority;
+				messageQueue.Send(queueMessage);
 			}
 			catch (Exception ex)
 			{
@@ -527,8 +520,8 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		{
 			try
 			{
-				this.msmqFunctions.CreateQueue("Results", false);
-				this.msmqFunctions.CreateQueue("Scheduled", false);
+				this.msmqFunctions.CreateQueue(QueueNames.Results, false);
+				this.msmqFunctions.CreateQueue(QueueNames.Scheduled, false);
 				while (this.running)
 				{
 					this.SetResultsToGroup();
@@ -553,30 +546,29 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		{
 			try
 			{
-				Message[] allMessages = this.msmqFunctions.GetAllMessages("Results");
-				Message[] array = allMessages;
-				foreach (Message message in array)
+				Message[] allMessages = this.msmqFunctions.GetAllMessages(QueueNames.Results);
+				foreach (Message message in allMessages)
 				{
 					XmlDocument xmlDocument = new XmlDocument();
 					xmlDocument.LoadXml((string)message.Body);
-					XmlNode xmlNode = xmlDocument.SelectSingleNode("//Job");
-					XmlNode xmlNode2 = xmlNode.SelectSingleNode("Groupname");
-					string innerText = xmlNode2.InnerText;
-					Message message2 = this.FindGroupMessage(innerText);
-					if (message2 == null)
+					XmlNode jobNode = xmlDocument.SelectSingleNode("//Job");
+					XmlNode groupnameNode = jobNode.SelectSingleNode("Groupname");
+					string groupname = groupnameNode.InnerText;
+					Message groupMessage = this.FindGroupMessage(groupname);
+					if (groupMessage == null)
 					{
 						continue;
 					}
-					XmlNode xmlNode3 = xmlNode.SelectSingleNode("ServiceInfo");
-					if (xmlNode3 != null)
+					XmlNode serviceInfoNode = jobNode.SelectSingleNode("ServiceInfo");
+					if (serviceInfoNode != null)
 					{
-						XmlNode xmlNode4 = xmlNode3.SelectSingleNode("End");
-						if (xmlNode4 != null)
+						XmlNode endNode = serviceInfoNode.SelectSingleNode("End");
+						if (endNode != null)
 						{
-							xmlNode4.InnerText = $"{DateTime.UtcNow.ToString("s", DateTimeFormatInfo.InvariantInfo)}";
-							if (this.AddJobToMessage(message2, xmlNode))
+							endNode.InnerText = DateTime.UtcNow.ToString("s", DateTimeFormatInfo.InvariantInfo);
+							if (this.AddJobToMessage(groupMessage, jobNode))
 							{
-								this.msmqFunctions.RecieveMessageByID("Results", message.Id);
+								this.msmqFunctions.RecieveMessageByID(QueueNames.Results, message.Id);
 							}
 						}
 					}
@@ -600,13 +592,13 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				string id = groupMessage.Id;
 				XmlDocument xmlDocument = new XmlDocument();
 				xmlDocument.LoadXml((string)groupMessage.Body);
-				XmlNode xmlNode = xmlDocument.SelectSingleNode("//Jobs");
-				XmlNode xmlNode2 = xmlDocument.CreateElement(jobNode.Name);
-				xmlNode2.InnerXml = jobNode.InnerXml;
-				xmlNode.AppendChild(xmlNode2);
-				this.IncreaseCounters(xmlDocument.DocumentElement.FirstChild, xmlNode2);
-				this.msmqFunctions.WriteMessage("Scheduled", 0, xmlDocument.OuterXml);
-				this.msmqFunctions.RecieveMessageByID("Scheduled", id);
+				XmlNode jobsNode = xmlDocument.SelectSingleNode("//Jobs");
+				XmlNode newJobNode = xmlDocument.CreateElement(jobNode.Name);
+				newJobNode.InnerXml = jobNode.InnerXml;
+				jobsNode.AppendChild(newJobNode);
+				this.IncreaseCounters(xmlDocument.DocumentElement.FirstChild, newJobNode);
+				this.msmqFunctions.WriteMessage(QueueNames.Scheduled, 0, xmlDocument.OuterXml);
+				this.msmqFunctions.RecieveMessageByID(QueueNames.Scheduled, id);
 				result = true;
 			}
 			catch (Exception ex)
@@ -624,38 +616,38 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		{
 			try
 			{
-				bool flag = false;
-				XmlNode xmlNode = jobNode.SelectSingleNode(".//Result/DBPublishResult/Message");
-				if (xmlNode != null)
+				bool succeeded = false;
+				XmlNode messageNode = jobNode.SelectSingleNode(".//Result/DBPublishResult/Message");
+				if (messageNode != null)
 				{
-					flag = (string.Compare(xmlNode.InnerText, "success", true) == 0);
+					succeeded = (string.Compare(messageNode.InnerText, "success", true) == 0);
 				}
-				string text = string.Empty;
-				XmlNode xmlNode2 = jobNode.SelectSingleNode(".//Params/Param[@Type='ServiceType']/@Value");
-				if (xmlNode2 != null)
+				string serviceType = string.Empty;
+				XmlNode serviceTypeNode = jobNode.SelectSingleNode(".//Params/Param[@Type='ServiceType']/@Value");
+				if (serviceTypeNode != null)
 				{
-					text = ((!string.IsNullOrEmpty(xmlNode2.InnerText)) ? xmlNode2.InnerText : "Service type undefined");
+					serviceType = ((!string.IsNullOrEmpty(serviceTypeNode.InnerText)) ? serviceTypeNode.InnerText : "Service type undefined");
 				}
-				string text2 = string.Empty;
-				XmlNode xmlNode3 = jobNode.SelectSingleNode(".//JobID");
-				if (xmlNode3 != null)
+				string jobId = string.Empty;
+				XmlNode jobIdNode = jobNode.SelectSingleNode(".//JobID");
+				if (jobIdNode != null)
 				{
-					text2 = xmlNode3.InnerXml;
+					jobId = jobIdNode.InnerXml;
 				}
-				Logger.WriteCatchToFile($"JobId: {text2} service type {text} {((!flag) ? "Failed" : "Success")}");
-				XmlNode xmlNode4;
-				if (flag)
+				Logger.WriteCatchToFile($"JobId: {jobId} service type {serviceType} {((!succeeded) ? "Failed" : "Success")}");
+				XmlNode counterNode;
+				if (succeeded)
 				{
-					xmlNode4 = documentNode.SelectSingleNode("//SucceededMsgs");
+					counterNode = documentNode.SelectSingleNode("//SucceededMsgs");
 				}
 				else
 				{
-					xmlNode4 = documentNode.SelectSingleNode("//FailedMsgs");
+					counterNode = documentNode.SelectSingleNode("//FailedMsgs");
 				}
-				if (xmlNode4 != null)
+				if (counterNode != null)
 				{
-					int num = Convert.ToInt32(xmlNode4.InnerText, 10) + 1;
-					xmlNode4.InnerText = $"{num}";
+					int count = Convert.ToInt32(counterNode.InnerText, 10) + 1;
+					counterNode.InnerText = $"{count}";
 				}
 			}
 			catch (Exception ex)
@@ -673,15 +665,14 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			Message result = null;
 			try
 			{
-				Message[] allMessages = this.msmqFunctions.GetAllMessages("Scheduled");
-				Message[] array = allMessages;
-				foreach (Message message in array)
+				Message[] allMessages = this.msmqFunctions.GetAllMessages(QueueNames.Scheduled);
+				foreach (Message message in allMessages)
 				{
 					XmlDocument xmlDocument = new XmlDocument();
 					xmlDocument.LoadXml((string)message.Body);
-					XmlNode xmlNode = xmlDocument.SelectSingleNode("//General/Groupname");
-					string innerText = xmlNode.InnerText;
-					if (innerText.CompareTo(groupname) != 0)
+					XmlNode groupnameNode = xmlDocument.SelectSingleNode("//General/Groupname");
+					string name = groupnameNode.InnerText;
+					if (name.CompareTo(groupname) != 0)
 					{
 						continue;
 					}
@@ -709,9 +700,9 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		{
 			try
 			{
-				this.msmqFunctions.CreateQueue("Schedule", false);
-				this.msmqFunctions.CreateQueue("Scheduled", false);
-				this.msmqFunctions.CreateQueue("SendJobs", false);
+				this.msmqFunctions.CreateQueue(QueueNames.Schedule, false);
+				this.msmqFunctions.CreateQueue(QueueNames.Scheduled, false);
+				this.msmqFunctions.CreateQueue(QueueNames.SendJobs, false);
 				while (this.running)
 				{
 					this.HandleMessages();
@@ -736,21 +727,20 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		{
 			try
 			{
-				Message[] allMessages = this.msmqFunctions.GetAllMessages("Schedule");
-				Message[] array = allMessages;
-				foreach (Message message in array)
+				Message[] allMessages = this.msmqFunctions.GetAllMessages(QueueNames.Schedule);
+				foreach (Message message in allMessages)
 				{
 					XmlDocument xmlDocument = new XmlDocument();
 					xmlDocument.LoadXml((string)message.Body);
-					XmlNode xmlNode = xmlDocument.SelectSingleNode("//Schedule/Start");
+					XmlNode startNode = xmlDocument.SelectSingleNode("//Schedule/Start");
 					DateTime now = DateTime.UtcNow;
-					DateTime dateTime = DateTime.UtcNow;
+					DateTime startTime = DateTime.UtcNow;
 					Converter converter = new Converter();
-					if (xmlNode != null)
+					if (startNode != null)
 					{
-						dateTime = converter.ConvertToUniversalTime(xmlNode.InnerText);
+						startTime = converter.ConvertToUniversalTime(startNode.InnerText);
 					}
-					if (dateTime.CompareTo(now) <= 0)
+					if (startTime.CompareTo(now) <= 0)
 					{
 						this.SetNextRuntime(message);
 						this.ScheduleGroup(message);
@@ -773,23 +763,23 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			{
 				XmlDocument xmlDocument = new XmlDocument();
 				xmlDocument.LoadXml((string)message.Body);
-				XmlNode xmlNode = xmlDocument.SelectSingleNode("//General/Groupname");
-				xmlNode.InnerText = xmlNode.InnerText + "_" + DateTime.UtcNow.ToString("s", DateTimeFormatInfo.InvariantInfo);
-				XmlNodeList xmlNodeList = xmlDocument.SelectNodes("//Jobs/Job");
-				int num = 0;
-				foreach (XmlNode item in xmlNodeList.Cast<XmlNode>().ToList())
+				XmlNode groupnameNode = xmlDocument.SelectSingleNode("//General/Groupname");
+				groupnameNode.InnerText = groupnameNode.InnerText + "_" + DateTime.UtcNow.ToString("s", DateTimeFormatInfo.InvariantInfo);
+				XmlNodeList jobNodes = xmlDocument.SelectNodes("//Jobs/Job");
+				int jobCount = 0;
+				foreach (XmlNode jobNode in jobNodes.Cast<XmlNode>().ToList())
 				{
-					this.ScheduleJob(item, xmlNode.InnerText);
-					XmlNode parentNode = item.ParentNode;
+					this.ScheduleJob(jobNode, groupnameNode.InnerText);
+					XmlNode parentNode = jobNode.ParentNode;
 					if (parentNode != null)
 					{
-						parentNode.RemoveChild(item);
-						num++;
+						parentNode.RemoveChild(jobNode);
+						jobCount++;
 					}
 				}
-				XmlNode xmlNode2 = xmlDocument.SelectSingleNode("//General/TotalMsgs");
-				xmlNode2.InnerText = string.Empty + num;
-				this.msmqFunctions.WriteMessage("Scheduled", 0, xmlDocument.OuterXml);
+				XmlNode totalMsgsNode = xmlDocument.SelectSingleNode("//General/TotalMsgs");
+				totalMsgsNode.InnerText = string.Empty + jobCount;
+				this.msmqFunctions.WriteMessage(QueueNames.Scheduled, 0, xmlDocument.OuterXml);
 			}
 			catch (Exception ex)
 			{
@@ -807,34 +797,34 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			{
 				XmlDocument xmlDocument = new XmlDocument();
 				xmlDocument.LoadXml((string)message.Body);
-				XmlNode xmlNode = xmlDocument.SelectSingleNode("//Schedule/Start");
+				XmlNode startNode = xmlDocument.SelectSingleNode("//Schedule/Start");
 				Converter converter = new Converter();
-				bool flag = false;
-				if (xmlNode != null)
+				bool reschedule = false;
+				if (startNode != null)
 				{
-					DateTime startDate = converter.ConvertToUniversalTime(xmlNode.InnerText);
-					XmlNode xmlNode2 = xmlDocument.SelectSingleNode("//Schedule/Interval");
-					if (xmlNode2 != null)
+					DateTime startDate = converter.ConvertToUniversalTime(startNode.InnerText);
+					XmlNode intervalNode = xmlDocument.SelectSingleNode("//Schedule/Interval");
+					if (intervalNode != null)
 					{
 						DateTime nextRun;
-						if (this.CalculateNextRuntime(startDate, xmlNode2, out nextRun))
+						if (this.CalculateNextRuntime(startDate, intervalNode, out nextRun))
 						{
-							xmlNode.InnerXml = nextRun.ToString("s", DateTimeFormatInfo.InvariantInfo);
+							startNode.InnerXml = nextRun.ToString("s", DateTimeFormatInfo.InvariantInfo);
 							bool pastEnd = false;
-							XmlNode xmlNode3 = xmlDocument.SelectSingleNode("//Schedule/End");
-							if (xmlNode3 != null)
+							XmlNode endNode = xmlDocument.SelectSingleNode("//Schedule/End");
+							if (endNode != null)
 							{
-								DateTime dateTime = converter.ConvertToUniversalTime(xmlNode3.InnerText);
-								pastEnd = dateTime.CompareTo(DateTime.MinValue) != 0 && dateTime.CompareTo(nextRun) < 0;
+								DateTime endDate = converter.ConvertToUniversalTime(endNode.InnerText);
+								pastEnd = endDate.CompareTo(DateTime.MinValue) != 0 && endDate.CompareTo(nextRun) < 0;
 							}
-							flag = !pastEnd;
+							reschedule = !pastEnd;
 						}
 					}
 				}
-				this.msmqFunctions.RecieveMessageByID("Schedule", message.Id);
-				if (flag)
+				this.msmqFunctions.RecieveMessageByID(QueueNames.Schedule, message.Id);
+				if (reschedule)
 				{
-					this.msmqFunctions.WriteMessage("Schedule", 0, xmlDocument.DocumentElement.OuterXml);
+					this.msmqFunctions.WriteMessage(QueueNames.Schedule, 0, xmlDocument.DocumentElement.OuterXml);
 				}
 			}
 			catch (Exception ex)
@@ -851,12 +841,12 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		{
 			try
 			{
-				XmlNode xmlNode = jobNode.SelectSingleNode("Groupname");
-				xmlNode.InnerText = groupname;
+				XmlNode groupnameNode = jobNode.SelectSingleNode("Groupname");
+				groupnameNode.InnerText = groupname;
 				string serviceType = this.GetServiceType(jobNode);
 				int priority = this.GetPriority(jobNode);
-				XmlNode xmlNode2 = jobNode.SelectSingleNode("ServiceInfo");
-				xmlNode2.InnerXml = $"<Name></Name><Start>{DateTime.UtcNow.ToString("s", DateTimeFormatInfo.InvariantInfo)}</Start><End></End>";
+				XmlNode serviceInfoNode = jobNode.SelectSingleNode("ServiceInfo");
+				serviceInfoNode.InnerXml = $"<Name></Name><Start>{DateTime.UtcNow.ToString("s", DateTimeFormatInfo.InvariantInfo)}</Start><End></End>";
 				this.msmqFunctions.CreateQueue(serviceType, false);
 				this.msmqFunctions.WriteMessage(serviceType, priority, jobNode.OuterXml);
 			}
@@ -922,20 +912,20 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			{
 				do
 				{
-					int num = Convert.ToInt32(intervalNode.Attributes["Year"].Value);
-					int num2 = Convert.ToInt32(intervalNode.Attributes["Month"].Value);
+					int years = Convert.ToInt32(intervalNode.Attributes["Year"].Value);
+					int months = Convert.ToInt32(intervalNode.Attributes["Month"].Value);
 					int days = Convert.ToInt32(intervalNode.Attributes["Day"].Value);
-					int num3 = Convert.ToInt32(intervalNode.Attributes["Hour"].Value);
-					int num4 = Convert.ToInt32(intervalNode.Attributes["Minute"].Value);
-					if (num + num2 + days + num3 + num4 <= 0)
+					int hours = Convert.ToInt32(intervalNode.Attributes["Hour"].Value);
+					int minutes = Convert.ToInt32(intervalNode.Attributes["Minute"].Value);
+					if (years + months + days + hours + minutes <= 0)
 					{
 						return false;
 					}
-					startDate = startDate.AddYears(num);
-					startDate = startDate.AddMonths(num2);
-					startDate = startDate.AddDays((double)days);
-					startDate = startDate.AddHours((double)num3);
-					startDate = startDate.AddMinutes((double)num4);
+					startDate = startDate.AddYears(years);
+					startDate = startDate.AddMonths(months);
+					startDate = startDate.AddDays(days);
+					startDate = startDate.AddHours(hours);
+					startDate = startDate.AddMinutes(minutes);
 				}
 				while (startDate.CompareTo(DateTime.UtcNow) <= 0);
 				result = true;
