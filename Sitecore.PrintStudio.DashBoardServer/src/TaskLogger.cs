@@ -26,9 +26,9 @@ namespace Sitecore.PrintStudio.DashBoardServer
 		public void StartLogging()
 		{
 			//try to create Scheduled queue
-			msmqFunctions.CreateQueue("Scheduled", false);
+			msmqFunctions.CreateQueue(QueueNames.Scheduled, false);
 			//try to failedjobs queue
-			msmqFunctions.CreateQueue("FailedJobs", false);
+			msmqFunctions.CreateQueue(QueueNames.FailedJobs, false);
 
 			while(running)
 			{
@@ -326,7 +326,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				if(failures)
 				{
 					//copy message to failedjobs queue
-					msmqFunctions.WriteMessage("FailedJobs", 0, msgDoc.DocumentElement.OuterXml);
+					msmqFunctions.WriteMessage(QueueNames.FailedJobs, 0, msgDoc.DocumentElement.OuterXml);
 				}
 			}
 			catch(Exception ex)
@@ -344,7 +344,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			try
 			{
 				//Get all messages of the Scheduled queue
-				Message[] msgs=msmqFunctions.GetAllMessages("Scheduled");				
+				Message[] msgs=msmqFunctions.GetAllMessages(QueueNames.Scheduled);				
 				foreach (Message msg in msgs)
 				{
 					// A group that is not finished, or whose counters cannot be read, stays in
@@ -360,7 +360,7 @@ namespace Sitecore.PrintStudio.DashBoardServer
 						// The message is removed from Scheduled only after all four steps have
 						// run. Each step catches its own errors, so a failing step does not stop
 						// the removal, and the group is never processed twice.
-						msmqFunctions.RecieveMessageByID("Scheduled", msg.Id);
+						msmqFunctions.RecieveMessageByID(QueueNames.Scheduled, msg.Id);
 					}
 				} 
 			}
@@ -698,8 +698,8 @@ namespace Sitecore.PrintStudio.DashBoardServer
 				TimeSpan timespan=new TimeSpan(0);
 				if((pluginStartNode != null) && (pluginEndNode != null))
 				{
-					DateTime starttime=Convert.ToDateTime(converter.ConvertToUniversalTime(pluginStartNode.InnerText));
-					DateTime endtime=Convert.ToDateTime(converter.ConvertToUniversalTime(pluginEndNode.InnerText));
+					DateTime starttime=converter.ConvertToUniversalTime(pluginStartNode.InnerText);
+					DateTime endtime=converter.ConvertToUniversalTime(pluginEndNode.InnerText);
 					timespan=endtime.Subtract(starttime);
 				}
 
