@@ -865,10 +865,10 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			string result = string.Empty;
 			try
 			{
-				XmlNode xmlNode = jobNode.SelectSingleNode("Params/Param[@Type='ServiceType']/@Value");
-				if (xmlNode != null)
+				XmlNode valueNode = jobNode.SelectSingleNode("Params/Param[@Type='ServiceType']/@Value");
+				if (valueNode != null)
 				{
-					result = xmlNode.InnerText;
+					result = valueNode.InnerText;
 				}
 			}
 			catch (Exception ex)
@@ -887,10 +887,10 @@ namespace Sitecore.PrintStudio.DashBoardServer
 			int result = 0;
 			try
 			{
-				XmlNode xmlNode = jobNode.SelectSingleNode("Params/Param[@Type='Priority']/@Value");
-				if (xmlNode != null)
+				XmlNode valueNode = jobNode.SelectSingleNode("Params/Param[@Type='Priority']/@Value");
+				if (valueNode != null)
 				{
-					result = Convert.ToInt32(xmlNode.FirstChild.Value);
+					result = Convert.ToInt32(valueNode.FirstChild.Value);
 				}
 			}
 			catch (Exception ex)
